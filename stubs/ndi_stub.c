@@ -66,10 +66,12 @@ typedef struct
     int64_t next_frame;
 } receiver;
 
-/* One frame lasts 1001/30000 s, that is 100100000/3 ns. */
+/* One frame lasts 1001/30000 s, so three frames last 100100000 ns. */
+#define THREE_FRAMES_NS 100100000
+
 static int64_t frame_time(const receiver *r, int64_t frame)
 {
-    return r->start_ns + frame * 100100000 / 3;
+    return r->start_ns + frame * THREE_FRAMES_NS / 3;
 }
 
 static int64_t now_ns(void)
@@ -213,10 +215,6 @@ void *NDIlib_find_create_v2(const void *settings)
 void NDIlib_find_destroy(void *instance)
 {
     finder *f = instance;
-    if (f == NULL)
-    {
-        return;
-    }
     free_list(&f->handed);
     free(f->sources);
     free(f->folder);
@@ -264,7 +262,7 @@ bool NDIlib_find_wait_for_sources(void *instance, uint32_t timeout_ms)
 void *NDIlib_recv_create_v3(const ndi_recv_create_v3_settings *settings)
 {
     const char *folder = getenv("NDI_STUB_SOURCES");
-    if (folder == NULL || settings == NULL || settings->source.name == NULL)
+    if (folder == NULL)
     {
         return NULL;
     }
@@ -279,11 +277,8 @@ void *NDIlib_recv_create_v3(const ndi_recv_create_v3_settings *settings)
 void NDIlib_recv_destroy(void *instance)
 {
     receiver *r = instance;
-    if (r != NULL)
-    {
-        free(r->path);
-        free(r);
-    }
+    free(r->path);
+    free(r);
 }
 
 /* Returns 1 with a video frame when the sender's next frame falls within timeout_ms, else 0. */
@@ -299,9 +294,9 @@ int NDIlib_recv_capture_v2(void *instance, ndi_video_frame_v2 *video, void *audi
     if (frame_time(r, frame) < now)
     {
         /* A live sender does not wait: frames that were not captured in time are gone. */
-        frame = ((now - r->start_ns) * 3 + 100100000 - 1) / 100100000;
+        frame = ((now - r->start_ns) * 3 + THREE_FRAMES_NS - 1) / THREE_FRAMES_NS;
     }
-    if (video == NULL || frame_time(r, frame) > deadline)
+    if (frame_time(r, frame) > deadline)
     {
         sleep_until(deadline);
         return 0;

@@ -202,8 +202,8 @@ internal sealed class Bridge : IDisposable
     /// <summary>Reads packets until a status packet matches; the program sends one at least once a second.</summary>
     public JsonElement Status(Func<JsonElement, bool> match)
     {
-        var deadline = Stopwatch.StartNew();
-        while (deadline.Elapsed < TimeSpan.FromSeconds(15))
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(15))
         {
             var packet = Next();
             if (packet[0] == 1)
