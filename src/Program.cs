@@ -352,7 +352,7 @@ internal static class Program
         var outputHeight = Math.Max(
             1,
             (int)Math.Round(frame.Yres * (maxWidth / (double)frame.Xres)));
-        var bgra = new byte[maxWidth * outputHeight * 4];
+        var rgba = new byte[maxWidth * outputHeight * 4];
         var source = (byte*)frame.Data;
         var stride = (int)frame.LineStrideBytes;
 
@@ -374,20 +374,20 @@ internal static class Program
                 // never sets a format other than ColorFormat 0.
                 var pixel = row + sourceX * 4;
                 var target = targetRow + x * 4;
-                bgra[target] = pixel[2];
-                bgra[target + 1] = pixel[1];
-                bgra[target + 2] = pixel[0];
-                bgra[target + 3] = 255;
+                rgba[target] = pixel[2];
+                rgba[target + 1] = pixel[1];
+                rgba[target + 2] = pixel[0];
+                rgba[target + 3] = 255;
             }
         }
 
         // Preview packet layout: type byte 2, then width and height as little-endian int32 at
         // offsets 1 and 5, then width*height*4 pixel bytes from offset 9.
-        var payload = new byte[9 + bgra.Length];
+        var payload = new byte[9 + rgba.Length];
         payload[0] = 2;
         BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(1, 4), maxWidth);
         BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(5, 4), outputHeight);
-        bgra.CopyTo(payload.AsSpan(9));
+        rgba.CopyTo(payload.AsSpan(9));
         SendPacket(payload);
     }
 
