@@ -346,13 +346,13 @@ internal static class Program
 
     private static unsafe void SendPreview(NdiVideoFrameV2 frame)
     {
-        var maxWidth = Math.Min(480, frame.Xres);
+        var outputWidth = Math.Min(480, frame.Xres);
         // The height keeps the aspect ratio of the width cap, never below 1: a 1920x1080 frame
         // becomes 480x270, and frames narrower than 480 keep their size.
         var outputHeight = Math.Max(
             1,
-            (int)Math.Round(frame.Yres * (maxWidth / (double)frame.Xres)));
-        var rgba = new byte[maxWidth * outputHeight * 4];
+            (int)Math.Round(frame.Yres * (outputWidth / (double)frame.Xres)));
+        var rgba = new byte[outputWidth * outputHeight * 4];
         var source = (byte*)frame.Data;
         var stride = (int)frame.LineStrideBytes;
 
@@ -364,11 +364,11 @@ internal static class Program
             var sourceY = Math.Min(frame.Yres - 1,
                 (int)((long)y * frame.Yres / outputHeight));
             var row = source + sourceY * stride;
-            var targetRow = y * maxWidth * 4;
-            for (var x = 0; x < maxWidth; x++)
+            var targetRow = y * outputWidth * 4;
+            for (var x = 0; x < outputWidth; x++)
             {
                 var sourceX = Math.Min(frame.Xres - 1,
-                    (int)((long)x * frame.Xres / maxWidth));
+                    (int)((long)x * frame.Xres / outputWidth));
                 // The source pixel is read as 4 bytes in B,G,R order and written out as R,G,B with
                 // alpha forced to 255; this assumes a 4-byte-per-pixel frame, and the receiver
                 // never sets a format other than ColorFormat 0.
@@ -385,7 +385,7 @@ internal static class Program
         // offsets 1 and 5, then width*height*4 pixel bytes from offset 9.
         var payload = new byte[9 + rgba.Length];
         payload[0] = 2;
-        BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(1, 4), maxWidth);
+        BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(1, 4), outputWidth);
         BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(5, 4), outputHeight);
         rgba.CopyTo(payload.AsSpan(9));
         SendPacket(payload);
