@@ -354,7 +354,7 @@ internal static class Program
             (int)Math.Round(frame.Yres * (outputWidth / (double)frame.Xres)));
         var rgba = new byte[outputWidth * outputHeight * 4];
         var source = (byte*)frame.Data;
-        var stride = (int)frame.LineStrideBytes;
+        var stride = frame.LineStrideBytes;
 
         for (var y = 0; y < outputHeight; y++)
         {
